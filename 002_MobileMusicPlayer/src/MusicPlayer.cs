@@ -41,6 +41,8 @@ namespace MobileMusicPlayer
         private int _handle;
         private Stream _stream;
         private Thread _playThread;
+        // Held so the callbacks outlive Play.
+        private BASS_FILEPROCS _fileProcs;
         private int _streamLength;
         private MusicPlayerStateEnum _playerState;
 
@@ -58,8 +60,8 @@ namespace MobileMusicPlayer
             this._streamLength = streamLength;
 
             this._stream = stream;
-            var streamProc = new BASS_FILEPROCS(FileProcUserClose, FileProcUserLength, FileProcUserRead, FileProcUserSeek);
-            _handle = Bass.BASS_StreamCreateFileUser(BASSStreamSystem.STREAMFILE_BUFFERPUSH, BASSFlag.BASS_DEFAULT, streamProc, IntPtr.Zero);
+            _fileProcs = new BASS_FILEPROCS(FileProcUserClose, FileProcUserLength, FileProcUserRead, FileProcUserSeek);
+            _handle = Bass.BASS_StreamCreateFileUser(BASSStreamSystem.STREAMFILE_BUFFERPUSH, BASSFlag.BASS_DEFAULT, _fileProcs, IntPtr.Zero);
             if (_handle == 0)
                 return false;
 
