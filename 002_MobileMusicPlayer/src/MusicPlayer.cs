@@ -56,6 +56,9 @@ namespace MobileMusicPlayer
         public bool Play(Stream stream, int streamLength)
         {
             Stop();
+            // Stop until the old pump ends, even if not yet BUFFERING.
+            while (_playThread != null && !_playThread.Join(10))
+                Stop();
 
             this._streamLength = streamLength;
 
@@ -223,6 +226,8 @@ namespace MobileMusicPlayer
         {
             _isDisposed = true;
             Stop();
+            while (_playThread != null && !_playThread.Join(10))
+                Stop();
 
             try
             {
