@@ -109,6 +109,12 @@ namespace Un4seen.Bass
             }
         }
 
+        public static bool BASS_StreamFree(int handle)
+        {
+            lock (_lock)
+                return Find(handle) != null && _channels.Remove(handle);
+        }
+
         public static int BASS_StreamPutFileData(int handle, byte[] buffer, int length)
         {
             Channel channel;

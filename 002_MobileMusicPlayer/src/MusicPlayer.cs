@@ -59,6 +59,7 @@ namespace MobileMusicPlayer
             // Stop until the old pump ends, even if not yet BUFFERING.
             while (_playThread != null && !_playThread.Join(10))
                 Stop();
+            Bass.BASS_StreamFree(_handle);
 
             this._streamLength = streamLength;
 
