@@ -71,6 +71,19 @@ public class Tests
     }
 
     [Fact]
+    public void PlayAgainWaitsForTheFirstSongAfterAnOldPlayerIsFinalized()
+    {
+        ((Action)delegate { new MusicPlayer().Dispose(); })();
+        var player = NewPlayer();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        var first = new MemoryStream(new byte[16000]);
+        player.Play(first);
+        Assert.True(player.Play(new MemoryStream(new byte[16000])));
+        Assert.False(first.CanRead);
+    }
+
+    [Fact]
     public void FormSearchesPlaysAndStops()
     {
         string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

@@ -226,6 +226,7 @@ namespace MobileMusicPlayer
         public void Dispose()
         {
             _isDisposed = true;
+            GC.SuppressFinalize(this);
             Stop();
             while (_playThread != null && !_playThread.Join(10))
                 Stop();
