@@ -205,7 +205,8 @@ namespace MobileMusicPlayer
             {
                 // Device -1 with 44100 Hz output; any exception here is rethrown as a plain
                 // Exception, so the original error is not kept.
-                Bass.BASS_Init(-1, 44100, BASSInit.BASS_DEFAULT, IntPtr.Zero);
+                if (!Bass.BASS_Init(-1, 44100, BASSInit.BASS_DEFAULT, IntPtr.Zero) && Bass.BASS_ErrorGetCode() != BASSError.BASS_ERROR_ALREADY)
+                    throw new System.Exception();
             }
             catch (System.Exception)
             {
