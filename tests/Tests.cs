@@ -42,7 +42,7 @@ public class Tests
         var stream = new MemoryStream(new byte[16000]);
 
         Assert.True(player.Play(stream));
-        WaitFor(() => player.PlayerState == MusicPlayerStateEnum.STOPPED, 10);
+        WaitFor(() => states.Count == 4, 10);
 
         Assert.Equal(new[] { "STOPPED>BUFFERING", "BUFFERING>PLAYING", "PLAYING>STOPPING", "STOPPING>STOPPED" }, states);
         Assert.Equal(1, completions);
