@@ -55,10 +55,7 @@ namespace MobileMusicPlayer
 
         public bool Play(Stream stream, int streamLength)
         {
-            Stop();
-            // Stop until the old pump ends, even if not yet BUFFERING.
-            while (_playThread != null && !_playThread.Join(10))
-                Stop();
+            StopAndWait();
             Bass.BASS_StreamFree(_handle);
 
             this._streamLength = streamLength;
@@ -88,6 +85,14 @@ namespace MobileMusicPlayer
                     Bass.BASS_ChannelStop(_handle);
                 }
             }
+        }
+
+        // Stops until the old pump ends, even if it is not yet BUFFERING.
+        private void StopAndWait()
+        {
+            Stop();
+            while (_playThread != null && !_playThread.Join(10))
+                Stop();
         }
 
         private void CloseStream()
@@ -228,9 +233,7 @@ namespace MobileMusicPlayer
         {
             _isDisposed = true;
             GC.SuppressFinalize(this);
-            Stop();
-            while (_playThread != null && !_playThread.Join(10))
-                Stop();
+            StopAndWait();
 
             try
             {
